@@ -64,9 +64,7 @@ namespace AutoMate.Plugins.Database.Actions
         /// <summary>Runs the statement as given; every result set becomes a table.</summary>
         public DataSet SelectQuery(SQLQueryBinder binder, CancellationToken token)
         {
-            var data = new DataSet();
-            Execute(new NpgsqlCommand(binder.SQLStatement, connection), token, data);
-            return data;
+            return Execute(new NpgsqlCommand(binder.SQLStatement, connection), token);
         }
 
         /// <summary>
@@ -83,16 +81,16 @@ namespace AutoMate.Plugins.Database.Actions
                     Direction = p.Direction,
                     Value = p.Direction == ParameterDirection.Output ? null : expand(p.Value)
                 });
-            var data = new DataSet();
-            Execute(command, token, data);
+            var data = Execute(command, token);
             foreach (var p in binder.Parameters)
                 if (p.Direction != ParameterDirection.Input)
                     outputs[p.Variable] = command.Parameters[p.Name].Value;
             return data;
         }
 
-        void Execute(NpgsqlCommand command, CancellationToken token, DataSet data)
+        DataSet Execute(NpgsqlCommand command, CancellationToken token)
         {
+            var data = new DataSet();
             Run(DatabaseError.CommandFailed, () =>
             {
                 command.CommandTimeout = timeout;
@@ -111,6 +109,7 @@ namespace AutoMate.Plugins.Database.Actions
                     TotalRowAffected = reader.RecordsAffected < 0 ? rows : reader.RecordsAffected;
                 }
             });
+            return data;
         }
 
         static void Run(DatabaseError code, Action action)
