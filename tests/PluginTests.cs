@@ -120,11 +120,15 @@ public class PluginTests
     public void QueryOnAOneOffConnectionCountsAffectedRows()
     {
         task.Variables["pw"] = "postgres";
-        var ds = Query(new SQLQueryBinder { HostTypeConnection = HostTypeConnection.Custom, ConnectionString = "Host=localhost;Port=5433;Username=postgres;Password=%pw%",
+        var ds = Query(new SQLQueryBinder { HostTypeConnection = HostTypeConnection.Custom, ConnectionString = "Host=localhost;Port=5433;Username=postgres;Password=%pw%;Maximum Pool Size=1", TimeOutAfter = 2,
             SQLStatement = "CREATE TEMP TABLE t AS SELECT generate_series(1, 3) AS a; UPDATE t SET a = a * 10 WHERE a > 1 RETURNING a" });
         Assert.Equal(new object[] { 20, 30 }, ds.Rows.Select(r => r["a"]));
         Assert.Equal(2, ds.CatalogEntry.RowsAffected);
         Assert.Empty(task.Sessions);
+        // Each one-off connection goes back to its pool of one, so the next one-off step gets it.
+        var pool = Db + ";Maximum Pool Size=1";
+        Run<StoredProcedureActivity>(new StoredProcedureBinder { HostTypeConnection = HostTypeConnection.Custom, ConnectionString = pool, TimeOutAfter = 2, StoredProcedure = "pg_backend_pid" });
+        Assert.Single(Query(new SQLQueryBinder { HostTypeConnection = HostTypeConnection.Custom, ConnectionString = pool, TimeOutAfter = 2, SQLStatement = "SELECT 1" }).Rows);
     }
 
     [Fact]

@@ -123,6 +123,12 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             {
                 throw;
             }
+            finally
+            {
+                // A one-off connection is closed once its query has run.
+                if (Binder.HostTypeConnection != HostTypeConnection.PreDefined)
+                    session.CloseConnection();
+            }
 
             Progress = 75;
 

@@ -96,13 +96,23 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             Progress = 50;
             // ExpandAutoMateString is passed in so the session can expand variable references
             // itself.
-            S dt =
-                session.StoredProcedure(
-                    Binder.StoredProcedure,
-                    Binder,
-                    tokenSource.Token,
-                    dictionary,
-                    ExpandAutoMateString);
+            S dt;
+            try
+            {
+                dt =
+                    session.StoredProcedure(
+                        Binder.StoredProcedure,
+                        Binder,
+                        tokenSource.Token,
+                        dictionary,
+                        ExpandAutoMateString);
+            }
+            finally
+            {
+                // A one-off connection is closed once the procedure has run.
+                if (Binder.HostTypeConnection != HostTypeConnection.PreDefined)
+                    session.CloseConnection();
+            }
 
             // The result set is stored only when a dataset name is given; output variables are
             // written either way.
@@ -118,7 +128,7 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             {
                 UpdateVariable(ExpandAutoMateString(variable.Key), variable.Value);
             }
-            Progress = 10;
+            Progress = 90;
         }
     }
 }
