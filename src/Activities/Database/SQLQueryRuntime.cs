@@ -7,7 +7,7 @@ using AutoMate.Plugins.Database.Binders.Database;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Resources.Plugins.Database;
 using AutoMate.VariableEngine;
-using S = System.Data.DataSet;
+using System.Data;
 
 namespace AutoMate.Plugins.Database.Runtime.Activities.Database
 {
@@ -104,7 +104,7 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             Progress = 50;
 
 
-            System.Data.DataSet ds = new S();
+            DataSet ds = new DataSet();
             try
             {
                 // The query runs through ThreadExecution with this activity, and ds is replaced

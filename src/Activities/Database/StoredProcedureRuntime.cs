@@ -7,7 +7,7 @@ using AutoMate.Plugins.Database.Activities.Database;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Plugins.Database.Binders.Database;
 using AutoMate.Resources.Plugins.Database;
-using S = System.Data.DataSet;
+using System.Data;
 
 namespace AutoMate.Plugins.Database.Runtime.Activities.Database
 {
@@ -96,7 +96,7 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             Progress = 50;
             // ExpandAutoMateString is passed in so the session can expand variable references
             // itself.
-            S dt;
+            DataSet dt;
             try
             {
                 dt =
