@@ -136,7 +136,7 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             // Line breaks are stripped so the query and data source stay on one line in the
             // catalog entry; "SELECT a\r\nFROM t" becomes "SELECT aFROM t".
             param.SQLQuery = Binder.SQLStatement.Replace("\r", "").Replace("\n", "");
-            param.Datasource = (session.ConnectionString).Replace("\r", "").Replace("\n", "");
+            param.Datasource = session.ConnectionString.Replace("\r", "").Replace("\n", "");
             param.RowsAffected = session.TotalRowAffected;
 
             // With no dataset name the query still runs, but its rows are not stored.
