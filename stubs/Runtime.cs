@@ -16,14 +16,11 @@ namespace AutoMate.Plugins.Runtime
 
     public class ActivityRuntimeAttribute : Attribute { public Type Executes { get; set; } }
 
-    public class AmlParam { }
-
     public class AbortEventArgs : EventArgs { }
 
     public class ExecuteArgs
     {
         public object Binder { get; set; }
-        public AmlParam Parameters { get; set; }
     }
 
     /// <summary>A running task: its sessions by name, its variables and its log.</summary>
@@ -58,7 +55,7 @@ namespace AutoMate.Plugins.Runtime
         public void Execute(AmTask task, object binder)
         {
             this.task = task;
-            ExecuteStep(new ExecuteArgs { Binder = binder, Parameters = new AmlParam() });
+            ExecuteStep(new ExecuteArgs { Binder = binder });
         }
 
         /// <summary>Called by the host from another thread.</summary>

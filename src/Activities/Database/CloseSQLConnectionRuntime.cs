@@ -18,7 +18,6 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             /* Retrieve the Binder from the args object */
             CloseSQLConnectionBinder Binder =
                 args.Binder as CloseSQLConnectionBinder;
-            AmlParam Parameters = args.Parameters;
 
             Progress = 50;
             DatabaseSession session = GetSession(Binder.SessionName) as DatabaseSession;

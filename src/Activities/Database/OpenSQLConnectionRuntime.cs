@@ -44,7 +44,6 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
 
             
 
-            AmlParam Parameters = args.Parameters;
 
 
             // ========== Checking For Duplicate ==========

@@ -25,7 +25,6 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             /* Retrieve the Binder from the args object */
             SQLQueryBinder Binder =
                 args.Binder as SQLQueryBinder;
-            AmlParam Parameters = args.Parameters;
 
             Progress = 10;
             DatabaseSession session = null;

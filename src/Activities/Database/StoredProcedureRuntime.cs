@@ -26,7 +26,6 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
             /* Retrieve the Binder from the args object */
             StoredProcedureBinder Binder =
                 args.Binder as StoredProcedureBinder;
-            AmlParam Parameters = args.Parameters;
 
             DatabaseSession session = null;
 
