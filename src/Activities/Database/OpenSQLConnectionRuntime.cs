@@ -26,10 +26,10 @@ namespace AutoMate.Plugins.Database.Runtime.Activities.Database
              
             // Hooked in the constructor so an abort can dismiss the credential prompt even while
             // the step is blocked on it.
-            TaskAborting += AuthenticateRuntime_TaskAborting;
+            TaskAborting += OpenSQLConnectionRuntime_TaskAborting;
         }
 
-        void AuthenticateRuntime_TaskAborting(object sender, AutoMateRuntime.AbortEventArgs args)
+        void OpenSQLConnectionRuntime_TaskAborting(object sender, AutoMateRuntime.AbortEventArgs args)
         {
             DatabaseSession.AbortAuthBox();
         }
